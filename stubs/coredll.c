@@ -36,9 +36,9 @@ unsigned WaitForSingleObject(void *handle, int ms) {
   return waiting(handle, ms) ? 0 : 0x102;
 }
 
-int ReadMsgQueue(void *queue, void *buf, unsigned size, unsigned *read_, int timeout, unsigned *flags) {
+int ReadMsgQueue(void *queue, void *buf, unsigned size, unsigned *num_read, int timeout, unsigned *flags) {
   ssize_t n = waiting(queue, timeout) ? read((int)(intptr_t)queue - 1, buf, size) : 0;
-  *read_ = n > 0 ? n : 0;
+  *num_read = n > 0 ? n : 0;
   *flags = 0;
   return n > 0;
 }
