@@ -10,13 +10,15 @@ start() { mono Lock.exe & lock=$!; locks="$locks $lock"; }
 # the writer waits until Lock has opened the queue
 power() { timeout 5 sh -c "printf '\\1\\0\\0\\0\\$1\\0\\0\\0\\0\\0\\0\\0' > AlvonixPipe"; }
 runs() { [ "$(cat alvonix.log 2>/dev/null | wc -l)" = "$1" ]; }
+locked() { [ "$(cat lock.pid 2>/dev/null)" = "$1" ]; }
+okbox() { xwininfo -root -tree | grep -q '"OK"'; }
 trap 'kill $locks $(cat alvonix.log 2>/dev/null) 2>/dev/null' EXIT
 rm -f lock.pid alvonix.log AlvonixPipe && mkfifo AlvonixPipe
 
 start; first=$lock
-check "first Lock writes its PID" 'soon "[ \"\$(cat lock.pid 2>/dev/null)\" = $first ]"'
+check "first Lock writes its PID" 'soon "locked $first"'
 timeout 10 mono Lock.exe; rc=$?
-check "second Lock exits quietly" '[ $rc = 0 ] && [ "$(cat lock.pid)" = $first ] && kill -0 $first'
+check "second Lock exits quietly" '[ $rc = 0 ] && locked $first && kill -0 $first'
 
 power 0; sleep 1
 check "Flags 0 start nothing" 'runs 0'
@@ -28,10 +30,10 @@ kill $(cat alvonix.log); power 1
 check "power-on starts an ended Alvonix again" 'soon "runs 2"'
 
 kill $first $(tail -1 alvonix.log); wait $first 2>/dev/null; start
-check "a stale lock.pid is taken over" 'soon "[ \"\$(cat lock.pid)\" = $lock ]"'
+check "a stale lock.pid is taken over" 'soon "locked $lock"'
 
 mv Alvonix.exe Alvonix.gone; power 1
-check "an unhandled exception shows the message box" 'soon "xwininfo -root -tree | grep -q \"\\\"OK\\\"\""'
+check "an unhandled exception shows the message box" 'soon okbox'
 kill $lock; mv Alvonix.gone Alvonix.exe
 
 echo "$passed passed, $failed failed"
