@@ -59,12 +59,17 @@ namespace EvveLio {
         reader.Close();
 
         Process lockProcess = Process.GetProcessById(Int32.Parse(pid));
+        Process self = Process.GetCurrentProcess();
+        // after a reboot the PID may be ours or another program's; neither holds the lock, so take it over below
+        if (lockProcess.Id == self.Id || lockProcess.MainModule.FileName != self.MainModule.FileName) {
+          throw new ArgumentException("lock.pid names no other Lock");
+        }
         if (!lockProcess.HasExited) {
           // this means Lock.exe is already running; attempt to exit quietly
           return;;
         }
       } catch (Exception e) {
-        // either the PID file doesn't exit, or there is no running process with that PID; we're doing to just go ahead
+        // either the PID file doesn't exit, or there is no other running Lock with that PID; we're doing to just go ahead
         // and run the lock
         int pid = Process.GetCurrentProcess().Id;
 

@@ -31,6 +31,11 @@ check "power-on starts an ended Alvonix again" 'soon "runs 2"'
 
 kill $first $(tail -1 alvonix.log); wait $first 2>/dev/null; start
 check "a stale lock.pid is taken over" 'soon "locked $lock"'
+kill $lock; wait $lock 2>/dev/null; sleep infinity & other=$!; locks="$locks $other"; echo $other > lock.pid; start
+check "a lock.pid naming another program is taken over" 'soon "locked $lock"'
+# as after a reboot that gives Lock the PID it had
+kill $lock; wait $lock 2>/dev/null; sh -c 'echo $$ > lock.pid; exec mono Lock.exe' & lock=$!; locks="$locks $lock"; sleep 2
+check "a lock.pid naming Lock's own PID is taken over" 'kill -0 $lock'
 
 mv Alvonix.exe Alvonix.gone; power 1
 check "an unhandled exception shows the message box" 'soon okbox'
