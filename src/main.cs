@@ -66,7 +66,7 @@ namespace EvveLio {
         }
         if (!lockProcess.HasExited) {
           // this means Lock.exe is already running; attempt to exit quietly
-          return;;
+          return;
         }
       } catch (Exception e) {
         // either the PID file doesn't exit, or there is no other running Lock with that PID; we're doing to just go ahead
