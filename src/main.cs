@@ -68,7 +68,7 @@ namespace EvveLio {
           // this means Lock.exe is already running; attempt to exit quietly
           return;
         }
-      } catch (Exception e) {
+      } catch (Exception) {
         // either the PID file doesn't exit, or there is no other running Lock with that PID; we're doing to just go ahead
         // and run the lock
         int pid = Process.GetCurrentProcess().Id;
@@ -114,7 +114,7 @@ namespace EvveLio {
               if (myProcess.HasExited) {
                 myProcess.Start();
               }
-            } catch(System.InvalidOperationException err) {
+            } catch(InvalidOperationException) {
               // HasExited throws this if the process has not been started yet
               myProcess.Start();
             }
