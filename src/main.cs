@@ -45,8 +45,7 @@ namespace EvveLio {
 
     static void Main() {
       // install a top level exception handler that shows a message
-      AppDomain currentDomain = AppDomain.CurrentDomain;
-      currentDomain.UnhandledException += new UnhandledExceptionEventHandler(TopLevelErrorHandler);
+      AppDomain.CurrentDomain.UnhandledException += new UnhandledExceptionEventHandler(TopLevelErrorHandler);
 
       // hide the mouse pointer if it's in the way of the screen
       SetCursor(IntPtr.Zero);
