@@ -106,8 +106,8 @@ namespace EvveLio {
           // read the power state from the message queue
           ReadMsgQueue(pHandle, pBuf, (uint)pBuf.Length, ref dwBytesRead, -1, ref dwFlags);
 
-          UInt32 powerByte = (UInt32)pBuf[4] + (UInt32)pBuf[5] + (UInt32)pBuf[6] + (UInt32)pBuf[7];
-          if (powerByte != 0) {
+          UInt32 powerFlags = (UInt32)pBuf[4] + pBuf[5] + pBuf[6] + pBuf[7];
+          if (powerFlags != 0) {
             // the power flags are set; start the alvonix process now
             try {
               if (myProcess.HasExited) {
